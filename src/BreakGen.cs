@@ -144,7 +144,7 @@ namespace breakGen.NET
                     {
                         baud = int.Parse(args[i]);
                     }
-                    catch (FormatException)
+                    catch (Exception e) when (e is FormatException || e is OverflowException)
                     {
                         Console.Error.WriteLine("\"{0}\" is not a valid baud rate.", args[i]);
                         Application.Exit();
@@ -217,11 +217,9 @@ namespace breakGen.NET
                             int breakLen = 0;
                             try
                             {
-                                // Only a FormatException is caught here. A numeric value that
-                                // fails parsing in another way is not handled.
                                 breakLen = int.Parse(args[i+1]);
                             }
-                            catch (FormatException)
+                            catch (Exception e) when (e is FormatException || e is OverflowException)
                             {
                                 Console.Error.WriteLine("Invalid break length: \"{0}\".", args[i+1]);
                                 commTerm.Close();
@@ -642,7 +640,7 @@ namespace breakGen.NET
             {
                 newVal = int.Parse(BreakLengthText.Text);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 // newVal already -1
             }
