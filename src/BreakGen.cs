@@ -410,6 +410,7 @@ namespace breakGen.NET
             this.BaudRateCombo.Name = "BaudRateCombo";
             this.BaudRateCombo.Size = new System.Drawing.Size(96, 21);
             this.BaudRateCombo.TabIndex = 1;
+            this.BaudRateCombo.SelectionChangeCommitted += new System.EventHandler(this.PortCombo_SelectionChangeCommitted);
             // 
             // ConnectButton
             // 
@@ -581,8 +582,8 @@ namespace breakGen.NET
         //
         private void PortCombo_SelectionChangeCommitted(object sender, System.EventArgs e)
         {
-            // Rebuilds the settings from the newly chosen port and the baud currently selected.
-            // Only the port combo's change triggers this.
+            // Rebuilds the settings from the port and the baud currently selected. A change in
+            // either the port combo or the baud combo triggers this.
             m_commTerm.Init(PortCombo.SelectedItem.ToString(), int.Parse(BaudRateCombo.SelectedItem.ToString()));
         }
 
