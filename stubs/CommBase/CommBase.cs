@@ -65,10 +65,11 @@ namespace JH.CommBase
         public bool Open()
         {
             CommBaseSettings s = CommSettings();
-            SerialPort p = new SerialPort(s.port, s.baudRate, Parity.None, 8, StopBits.One);
-            p.ReadTimeout = 100;
+            SerialPort p;
             try
             {
+                p = new SerialPort(s.port, s.baudRate, Parity.None, 8, StopBits.One);
+                p.ReadTimeout = 100;
                 p.Open();
             }
             catch (Exception e)
