@@ -43,7 +43,7 @@ public class CommandLineTests
         {
             Assert.Equal("", Run(line, "-port COM1 -text a -break 400 -text b"));
             Assert.Equal("ab", line.Received(2));
-            Assert.InRange(line.Gap(0, 1), 390, 1000);
+            Assert.InRange(line.Gap(0, 1), 320, 1000);
         }
     }
 

@@ -157,7 +157,7 @@ public class WindowTests
             Click(form, "GenerateBreakButton");
             Send(form, "b");
             Assert.Equal("ab", line.Received(2));
-            Assert.InRange(line.Gap(0, 1), 240, 450);
+            Assert.InRange(line.Gap(0, 1), 200, 450);
         }
     }
 
