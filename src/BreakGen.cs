@@ -299,9 +299,18 @@ namespace breakGen.NET
                     PortCombo.Items.Add(port);
                 }
             }
-            // Starts on the first port found, at 9600 baud, to match the baud combo's default.
-            PortCombo.SelectedIndex = 0;
-            m_commTerm.Init(PortCombo.SelectedItem.ToString(), 9600);
+            // Starts on the first port found, at 9600 baud, to match the baud combo's default. With
+            // no port found there is nothing to connect to, so Connect and the baud combo are disabled.
+            if (PortCombo.Items.Count > 0)
+            {
+                PortCombo.SelectedIndex = 0;
+                m_commTerm.Init(PortCombo.SelectedItem.ToString(), 9600);
+            }
+            else
+            {
+                ConnectButton.Enabled = false;
+                BaudRateCombo.Enabled = false;
+            }
 
 
             // Add baud rates to the baud combo list, then select the default "9600"

@@ -86,6 +86,15 @@ public class WindowTests
                 Assert.Equal("9600", bauds.SelectedItem);
                 Assert.Equal("500", Get<TextBox>(form, "BreakLengthText").Text);
             }
+
+            // With no port at all the window still starts, with nothing to connect to.
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(com3.Dir, "none")).FullName;
+            using (BreakGenGUI form = new BreakGenGUI())
+            {
+                Assert.Empty(Get<ComboBox>(form, "PortCombo").Items);
+                Assert.False(Get<Button>(form, "ConnectButton").Enabled);
+                Assert.False(Get<ComboBox>(form, "BaudRateCombo").Enabled);
+            }
         }
     }
 
